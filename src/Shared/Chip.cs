@@ -1,0 +1,7 @@
+using System.Drawing.Drawing2D;
+using System.Runtime.CompilerServices;
+
+namespace Shared;
+
+/// <summary>One detected chip above a private version list.</summary>
+public record Chip(string Text, string Kind = "muted");
