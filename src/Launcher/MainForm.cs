@@ -586,13 +586,13 @@ public class MainForm : Form
         {
             Location = new Point(0, y + 5),
             Width = 210,
-            PlaceholderText = "Search liveries or creators",
             Text = liverySearch,
             BackColor = Theme.Field,
             ForeColor = Theme.Text,
             BorderStyle = BorderStyle.FixedSingle,
             Font = new Font("Segoe UI", 10f)
         };
+        tips.SetToolTip(search, "Search liveries or creators");
         page.Controls.Add(search);
         var chips = new List<(string key, PillButton btn)>();
         var fx = 222;
@@ -892,7 +892,7 @@ public class MainForm : Form
         open.Enabled = detected;
         change.Click += (_, _) =>
         {
-            using var dlg = new FolderBrowserDialog { Description = "Select your " + Sims.Name(sim) + " Community folder", UseDescriptionForTitle = true };
+            using var dlg = new FolderBrowserDialog { Description = "Select your " + Sims.Name(sim) + " Community folder" };
             if (dlg.ShowDialog() != DialogResult.OK) return;
             installer.SetCommunity(sim, dlg.SelectedPath);
             Render();

@@ -140,7 +140,7 @@ public class PublicApi
         // product size. A total of 0 means no progress is reported.
         var total = resp.Content.Headers.ContentLength ?? p.BuildFor(sim)?.Size ?? p.Size;
         using var src = await resp.Content.ReadAsStreamAsync();
-        await using var dst = File.Create(dest);
+        using var dst = File.Create(dest);
         var buf = new byte[81920];
         long done = 0;
         int n;
@@ -189,10 +189,10 @@ public class PublicApi
             if (!r.IsSuccessStatusCode) return null;
             // Both streams are closed before the file is reopened, so the hash reads the finished
             // file.
-            await using (var src = await r.Content.ReadAsStreamAsync())
-            await using (var dst = File.Create(dest)) await src.CopyToAsync(dst);
+            using (var src = await r.Content.ReadAsStreamAsync())
+            using (var dst = File.Create(dest)) await src.CopyToAsync(dst);
             // Length and sha, not the signature, which was already checked on the claim.
-            await using var check = File.OpenRead(dest);
+            using var check = File.OpenRead(dest);
             if (check.Length != u.Size ||
                 !Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(check))
                     .Equals(u.Sha256, StringComparison.OrdinalIgnoreCase))

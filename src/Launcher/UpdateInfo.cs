@@ -10,6 +10,26 @@ internal static class UpdateKey
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEKTwjLc0Omkq9a58WT3s4i22LseNssTW/EfTp//PC9xxC+O1iENNp1JyJF/jsVk3EN4c/p9snw2ku8m+zQDyTwA==";
 }
 
+// .NET Framework has no ImportSubjectPublicKeyInfo. The key is always P-256, whose
+// SubjectPublicKeyInfo is a fixed header followed by the uncompressed point 04 || X || Y.
+static class EcKeyImport
+{
+    static readonly byte[] P256Header = Convert.FromBase64String("MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE");
+
+    public static void ImportSubjectPublicKeyInfo(this ECDsa ec, byte[] spki, out int bytesRead)
+    {
+        // Anything but a P-256 key throws, and SignatureOk turns that into false.
+        if (spki.Length != P256Header.Length + 64 || !spki.Take(P256Header.Length).SequenceEqual(P256Header))
+            throw new CryptographicException("Not a P-256 public key.");
+        ec.ImportParameters(new ECParameters
+        {
+            Curve = ECCurve.NamedCurves.nistP256,
+            Q = new ECPoint { X = spki.Skip(P256Header.Length).Take(32).ToArray(), Y = spki.Skip(P256Header.Length + 32).ToArray() }
+        });
+        bytesRead = spki.Length;
+    }
+}
+
 // The update manifest. The claim format has to agree with the API's signer, or offered
 // updates fail here.
 public class UpdateInfo

@@ -147,7 +147,7 @@ public class Installer
             // An empty hash skips verification. Both sides are compared as lowercase hex.
             if (build.Sha256.Length > 0)            // verify the downloaded archive
             {
-                await using var fs = File.OpenRead(tmp);
+                using var fs = File.OpenRead(tmp);
                 string hash = Convert.ToHexString(await SHA256.HashDataAsync(fs)).ToLowerInvariant();
                 if (hash != build.Sha256.ToLowerInvariant())
                     throw new Exception("Download is corrupt (checksum mismatch). Try again.");
@@ -179,7 +179,7 @@ public class Installer
         using var archive = ZipFile.OpenRead(zip);
         // The trailing separator stops a sibling such as "Community2" from passing the prefix
         // check.
-        string root = Path.GetFullPath(community).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(community).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         // Top-level folder names are the first path segment, with both separator styles
         // normalised.
         var newFolders = archive.Entries
