@@ -693,6 +693,9 @@ public class MainForm : Form
             liveryGrid.Controls.Add(none);
         }
         liveryGrid.ResumeLayout();
+        // Mono's FlowLayoutPanel sizes itself to one row whatever wraps; the wrapped height is
+        // asked for at the grid's width.
+        liveryGrid.MinimumSize = new Size(0, liveryGrid.GetPreferredSize(new Size(W + 14, 0)).Height);
     }
 
     Card LiveryCard(Product l, int cardW)
