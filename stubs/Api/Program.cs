@@ -1,7 +1,7 @@
 // Stand-in for the catalogue API that the launcher's PublicApi talks to. It serves the
 // products in data/products.json, zipping each build's folder under data/packages and
 // computing its size and SHA-256, the thumbnails in data/thumbs, and the update manifest in
-// data/update.json. `--disabled "reason"` (or the environment variable disabled) turns the
+// data/update.json. `--disabled "reason"` (or the environment variable DISABLED) turns the
 // catalogue's kill-switch on.
 using System.IO.Compression;
 using System.Security.Cryptography;

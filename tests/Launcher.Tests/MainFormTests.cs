@@ -32,6 +32,20 @@ public class MainFormTests
         File.WriteAllText(Path.Combine(data, "installed.json"), installedJson);
     }
 
+    // The liveries page over the test catalogue, with both simulators found and these records.
+    static MainForm LiveriesPage(string installedJson)
+    {
+        Simulators(installedJson);
+        var server = new TestServer();
+        server.Put("/api/public/catalog", Catalogue.Json);
+        var form = Form(server);
+        form.Disposed += (_, _) => server.Dispose();
+        Load(form);
+        Set(form, "view", "liveries");
+        Call(form, "Render");
+        return form;
+    }
+
     static IEnumerable<Card> LiveryCards(MainForm form) => Get<FlowLayoutPanel>(form, "liveryGrid").Controls.OfType<Card>();
     static string Name(Card card) => card.Controls.OfType<ThumbBox>().Single().Placeholder;
 
@@ -135,15 +149,9 @@ public class MainFormTests
     [Fact]
     public void LiveriesPageSearchesByNameOrCreatorAndFilters() => Ui(() =>
     {
-        Simulators("""
+        using var form = LiveriesPage("""
             {"Msfs2024|a1": {"Version": "1.1"}, "Msfs2024|l1": {"Version": "0.9"}, "Msfs2024|l2": {"Version": "1.2"}}
             """);
-        using var server = new TestServer();
-        server.Put("/api/public/catalog", Catalogue.Json);
-        using var form = Form(server);
-        Load(form);
-        Set(form, "view", "liveries");
-        Call(form, "Render");
         IEnumerable<string> Shown() => LiveryCards(form).Select(Name);
         Assert.Equal(["House Colours", "Nordic Air", "Sunset Charter"], Shown());
 
@@ -164,14 +172,7 @@ public class MainFormTests
     [Fact]
     public void LiveryInstallsOnlyWhereItsAircraftIsInstalledInThatSimulator() => Ui(() =>
     {
-        Simulators("""{"Msfs2024|a1": {"Version": "1.1"}}""");
-        using var server = new TestServer();
-        server.Put("/api/public/catalog", Catalogue.Json);
-        using var form = Form(server);
-        Load(form);
-        Set(form, "view", "liveries");
-        Call(form, "Render");
-
+        using var form = LiveriesPage("""{"Msfs2024|a1": {"Version": "1.1"}}""");
         var house = LiveryCards(form).Single(c => Name(c) == "House Colours").Controls.OfType<PillButton>().ToList();
         Assert.False(house.Single(b => b.Text == "Install 2020").Enabled);
         Assert.True(house.Single(b => b.Text == "Install 2024").Enabled);
