@@ -43,9 +43,8 @@ string? Package(JsonObject p, string sim) =>
 JsonObject Item(JsonObject p)
 {
     var o = new JsonObject();
-    foreach (var key in new[] { "id", "name", "version", "creator", "status", "aircraft" })
+    foreach (var key in new[] { "id", "name", "version", "creator", "status", "aircraft", "changelog" })
         if (p[key] != null) o[key] = p[key]!.DeepClone();
-    if (p["changelog"] != null) o["changelog"] = p["changelog"]!.DeepClone();
     var thumb = Thumb(p);
     o["thumb"] = thumb == null ? "" : Hex(thumb)[..12];
     byte[]? top = p["package"] is { } legacy ? Zip(legacy.GetValue<string>()) : null;
