@@ -33,8 +33,16 @@ byte[]? Thumb(JsonObject p) =>
     p["thumb"]?.GetValue<string>() is { } f && File.Exists(Path.Combine(data, "thumbs", f))
         ? File.ReadAllBytes(Path.Combine(data, "thumbs", f)) : null;
 
-IEnumerable<JsonObject> All(JsonObject products) =>
-    products["aircraft"]!.AsArray().Concat(products["liveries"]!.AsArray()).Select(n => n!.AsObject());
+JsonObject? Find(string id)
+{
+    var products = Load("products.json");
+    return products["aircraft"]!.AsArray().Concat(products["liveries"]!.AsArray())
+        .Select(n => n!.AsObject()).FirstOrDefault(p => p["id"]!.GetValue<string>() == id);
+}
+
+// The update file that the manifest names; null where no manifest is set.
+byte[]? UpdateFile() => File.Exists(Path.Combine(data, "update.json"))
+    ? File.ReadAllBytes(Path.Combine(data, Load("update.json")["file"]!.GetValue<string>())) : null;
 
 // A product's package for a sim: its build's, or for a legacy product its only one.
 string? Package(JsonObject p, string sim) =>
@@ -77,21 +85,19 @@ app.MapGet("/api/public/catalog", () =>
 });
 
 app.MapGet("/api/public/thumbnail/{id}", (string id) =>
-    All(Load("products.json")).FirstOrDefault(p => p["id"]!.GetValue<string>() == id) is { } p && Thumb(p) is { } img
+    Find(id) is { } p && Thumb(p) is { } img
         ? Results.File(img, "image/png") : Results.NotFound());
 
 app.MapGet("/api/public/download/{id}", (string id, string? sim) =>
-    All(Load("products.json")).FirstOrDefault(p => p["id"]!.GetValue<string>() == id) is { } p
-    && sim is "2020" or "2024" && Package(p, sim) is { } package
+    Find(id) is { } p && sim is "2020" or "2024" && Package(p, sim) is { } package
         ? Results.File(Zip(package), "application/zip", id + ".zip") : Results.NotFound());
 
 // The manifest's sig is served as the file gives it: there is no signing key here, so the
 // launcher refuses every manifest this serves.
 app.MapGet("/api/launcher-update", () =>
 {
-    if (!File.Exists(Path.Combine(data, "update.json"))) return Results.NotFound();
+    if (UpdateFile() is not { } file) return Results.NotFound();
     var u = Load("update.json");
-    var file = File.ReadAllBytes(Path.Combine(data, u["file"]!.GetValue<string>()));
     return Results.Json(new JsonObject
     {
         ["version"] = u["version"]!.DeepClone(), ["sha256"] = Hex(file), ["size"] = file.Length,
@@ -100,8 +106,6 @@ app.MapGet("/api/launcher-update", () =>
 });
 
 app.MapGet("/api/launcher-update/download", () =>
-    File.Exists(Path.Combine(data, "update.json"))
-        ? Results.File(File.ReadAllBytes(Path.Combine(data, Load("update.json")["file"]!.GetValue<string>())), "application/octet-stream")
-        : Results.NotFound());
+    UpdateFile() is { } file ? Results.File(file, "application/octet-stream") : Results.NotFound());
 
 app.Run();
