@@ -525,14 +525,16 @@ public class MainForm : Form
         head.Location = new Point(22, 16);
         // Measured with the same bold 12-point font as the version label, so the date starts 14
         // pixels after it.
-        var headW = TextRenderer.MeasureText("v" + c.Version, new Font("Segoe UI", 12f, FontStyle.Bold),
+        using var headFont = new Font("Segoe UI", 12f, FontStyle.Bold);
+        var headW = TextRenderer.MeasureText("v" + c.Version, headFont,
             new Size(2000, 30), TextFormatFlags.NoPadding).Width;
         var date = Theme.Label(c.Date, 9f, color: Theme.Muted);
         date.Location = new Point(22 + headW + 14, 20);
         card.Controls.AddRange([head, date]);
         if (latest)
         {
-            var dateW = TextRenderer.MeasureText(c.Date, new Font("Segoe UI", 9f),
+            using var dateFont = new Font("Segoe UI", 9f);
+            var dateW = TextRenderer.MeasureText(c.Date, dateFont,
                 new Size(2000, 30), TextFormatFlags.NoPadding).Width;
             // Highlight only the newest entry, so it is obvious where new releases land.
             var tag = Theme.Label("LATEST", 8f, bold: true, color: Theme.Good);

@@ -95,7 +95,7 @@ public class HeroBanner : Control
         int x = 38;
         if (Badge.Length > 0)
         {
-            var bf = new Font("Segoe UI Semibold", 8.25f);
+            using var bf = new Font("Segoe UI Semibold", 8.25f);
             int bw = TextRenderer.MeasureText(g, Badge.ToUpperInvariant(), bf, new Size(2000, 30),
                 TextFormatFlags.NoPadding).Width;
             // The pill is text width plus 44: 12 px to the dot, the 8 px dot, text from +26, then
@@ -120,7 +120,8 @@ public class HeroBanner : Control
         using var sf = StringFormat.GenericTypographic;
         // The first word is measured with the same font and typographic format, so the second word
         // starts exactly after it plus a gap of 52 * 0.3 = 15.6 px.
-        float w737 = g.MeasureString("737", new Font(fam, headPx, FontStyle.Bold | FontStyle.Italic, GraphicsUnit.Pixel), 2000, sf).Width;
+        using var headFont = new Font(fam, headPx, FontStyle.Bold | FontStyle.Italic, GraphicsUnit.Pixel);
+        float w737 = g.MeasureString("737", headFont, 2000, sf).Width;
         float gap = headPx * 0.3f; // visible breathing room between the two words
         float stride = w737 + gap;
         using (var gp = new GraphicsPath())
@@ -139,7 +140,8 @@ public class HeroBanner : Control
             g.FillPath(ab, gp);
         }
         if (Lead.Length > 0)
-            TextRenderer.DrawText(g, Lead, new Font("Segoe UI", 11f), new Rectangle(x, 150, Math.Min(Width / 2 + 40, 520), 70),
-                Color.FromArgb(200, 214, 228), TextFormatFlags.NoPadding | TextFormatFlags.WordBreak);
+            using (var lf = new Font("Segoe UI", 11f))
+                TextRenderer.DrawText(g, Lead, lf, new Rectangle(x, 150, Math.Min(Width / 2 + 40, 520), 70),
+                    Color.FromArgb(200, 214, 228), TextFormatFlags.NoPadding | TextFormatFlags.WordBreak);
     }
 }

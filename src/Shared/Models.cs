@@ -87,6 +87,8 @@ public static class ThumbCache
             {
                 data = await download();
                 if (data == null) return null;
+                // Bytes that don't decode are not kept, so the next call downloads again.
+                using (var check = new MemoryStream(data)) using (Image.FromStream(check)) { }
                 Directory.CreateDirectory(dir);
                 // Earlier thumbs for this id are removed first, so a changed Thumb value replaces
                 // the old file instead of piling up.
