@@ -332,30 +332,30 @@ public class MainForm : Form
 
     void RenderEmpty()
     {
-        var t = Theme.Label("Nothing released yet", 14f, bold: true);
-        t.Location = new Point(0, 0);
-        var s2 = Theme.Label("The first aircraft will appear here as soon as it is available.",
+        var title = Theme.Label("Nothing released yet", 14f, bold: true);
+        title.Location = new Point(0, 0);
+        var sub = Theme.Label("The first aircraft will appear here as soon as it is available.",
             10f, color: Theme.Muted);
-        s2.Location = new Point(0, 34);
-        page.Controls.AddRange([t, s2]);
+        sub.Location = new Point(0, 34);
+        page.Controls.AddRange([title, sub]);
     }
 
     void RenderError()
     {
         var disabled = api.Disabled;
-        var t = Theme.Label(disabled ? "The launcher is switched off for now"
-                                     : "Could not reach the VALNOTIA server",
-                            14f, bold: true);
-        t.Location = new Point(0, 0);
+        var title = Theme.Label(disabled ? "The launcher is switched off for now"
+                                         : "Could not reach the VALNOTIA server",
+                                14f, bold: true);
+        title.Location = new Point(0, 0);
         // The server's reason is shown only when the launcher is switched off.
-        var s2 = Theme.Label(disabled ? (loadError ?? "Please check back later.")
-                                      : "Check your internet connection and try again.",
-                             10f, color: Theme.Muted);
-        s2.Location = new Point(0, 34);
+        var sub = Theme.Label(disabled ? (loadError ?? "Please check back later.")
+                                       : "Check your internet connection and try again.",
+                              10f, color: Theme.Muted);
+        sub.Location = new Point(0, 34);
         var retry = Theme.Primary("Try again", 150, 44);
         retry.Location = new Point(0, 74);
         retry.Click += async (_, _) => await LoadCatalog();
-        page.Controls.AddRange([t, s2, retry]);
+        page.Controls.AddRange([title, sub, retry]);
     }
 
     // --- Aircraft page ----------------------------------------------------
@@ -363,7 +363,7 @@ public class MainForm : Form
     void RenderAircraft(Product p)
     {
         var W = PageW;
-        var nLivieries = LiveriesOf(p).Count();
+        var nLiveries = LiveriesOf(p).Count();
         // Splits at the first '-'. The second part keeps the dash, e.g. "AB-12" gives "AB" and
         // "-12". A leading dash (index 0) does not split.
         var split = p.Name.IndexOf('-');
@@ -376,7 +376,7 @@ public class MainForm : Form
             Lead = "For MSFS 2020 and MSFS 2024"
         };
         banner.Chips.Add(new Chip("v" + p.Version, "accent"));
-        banner.Chips.Add(new Chip($"{nLivieries} {(nLivieries == 1 ? "livery" : "liveries")}", "muted"));
+        banner.Chips.Add(new Chip($"{nLiveries} {(nLiveries == 1 ? "livery" : "liveries")}", "muted"));
         foreach (var sim in Sims.All)
         {
             var s = StatusOf(sim, p);
@@ -386,7 +386,7 @@ public class MainForm : Form
         page.Controls.Add(banner);
         LoadBanner(banner, p);
 
-        var browse = Theme.Button($"Browse liveries  ({nLivieries})  ›", 214, 38);
+        var browse = Theme.Button($"Browse liveries  ({nLiveries})  ›", 214, 38);
         browse.CornerRadius = 12;
         browse.Location = new Point(W - 214 - 18, 116);
         browse.Click += (_, _) => { liveryVariant = p.Id; liveryFilter = "all"; liverySearch = ""; view = "liveries"; Render(); };
@@ -622,13 +622,13 @@ public class MainForm : Form
         var shown = all.Where(l => liveryVariant == "all" || l.Requires == liveryVariant).ToList();
         var vx = 0;
         var vy = y + 46;
-        var all_ = Theme.Button("All aircraft", 108, 32);
-        all_.Primary = liveryVariant == "all";
-        all_.Location = new Point(vx, vy);
+        var allAircraft = Theme.Button("All aircraft", 108, 32);
+        allAircraft.Primary = liveryVariant == "all";
+        allAircraft.Location = new Point(vx, vy);
         vx += 114;
-        all_.CornerRadius = 11;
-        all_.Click += (_, _) => { liveryVariant = "all"; Render(); };
-        page.Controls.Add(all_);
+        allAircraft.CornerRadius = 11;
+        allAircraft.Click += (_, _) => { liveryVariant = "all"; Render(); };
+        page.Controls.Add(allAircraft);
         foreach (var a in Aircraft)
         {
             var n = LiveriesOf(a).Count();
