@@ -568,7 +568,7 @@ public class MainForm : Form
         var title = Theme.Label("Liveries", 18f, bold: true);
         title.Location = new Point(0, 0);
         var subtext = all.Count == 0 ? "No liveries yet"
-            : $"{all.Count} {(all.Count == 1 ? "livery" : "liveries")}  -  {aircraftCount} {(aircraftCount == 1 ? "aircraft" : "aircraft")}  -  {installedCount} installed";
+            : $"{all.Count} {(all.Count == 1 ? "livery" : "liveries")}  -  {aircraftCount} aircraft  -  {installedCount} installed";
         var sub = Theme.Label(subtext, 9.5f, color: Theme.Muted);
         sub.Location = new Point(2, 34);
         page.Controls.AddRange([title, sub]);
@@ -605,13 +605,12 @@ public class MainForm : Form
             b.Location = new Point(fx, y);
             fx += 76;
             b.CornerRadius = 11;
-            var fid = key;
             b.Click += (_, _) =>
             {
-                liveryFilter = fid;
+                liveryFilter = key;
                 // Only the grid is refilled, not the whole page, so the search box and the scroll
                 // position stay as they are.
-                foreach (var (k, btn) in chips) btn.Primary = k == fid;
+                foreach (var (k, btn) in chips) btn.Primary = k == key;
                 FillLiveryGrid(W);
             };
             chips.Add((key, b));
@@ -639,8 +638,7 @@ public class MainForm : Form
             b.CornerRadius = 11;
             b.Enabled = n > 0;
             if (n == 0) tips.SetToolTip(b, a.Status == "published" ? "No liveries for this aircraft yet" : a.Name + " is not released yet");
-            var aid = a.Id;
-            b.Click += (_, _) => { liveryVariant = aid; Render(); };
+            b.Click += (_, _) => { liveryVariant = a.Id; Render(); };
             page.Controls.Add(b);
         }
 
