@@ -65,7 +65,7 @@ public class HeroBanner : Control
             var img = Assets.Hero;
             if (img != null)
             {
-                bg.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                bg.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 // Cover scaling uses the larger ratio so the art fills both dimensions. A 1000x500
                 // image on an 800x250 banner gives s = 0.8, so 800x400, drawn at y = -150 * 0.22 =
                 // -33.
@@ -76,7 +76,7 @@ public class HeroBanner : Control
                 bg.DrawImage(img, new RectangleF(Width - iw, (Height - ih) * 0.22f, iw, ih));
             }
             // horizontal legibility gradient
-            var cb = new System.Drawing.Drawing2D.ColorBlend(4);
+            var cb = new ColorBlend(4);
             // Alpha falls from 252 to 0 left to right, darkening the copy column while leaving the
             // art on the right visible.
             cb.Colors = new[] { Color.FromArgb(252, 7, 8, 11), Color.FromArgb(235, 7, 8, 11),
@@ -116,7 +116,7 @@ public class HeroBanner : Control
         using var fam = new FontFamily("Segoe UI");
         const int headPx = 52;
         int y1 = 76;
-        int gi = (int)(FontStyle.Bold | FontStyle.Italic);
+        int style = (int)(FontStyle.Bold | FontStyle.Italic);
         using var sf = StringFormat.GenericTypographic;
         // The first word is measured with the same font and typographic format, so the second word
         // starts exactly after it plus a gap of 52 * 0.3 = 15.6 px.
@@ -126,12 +126,12 @@ public class HeroBanner : Control
         float stride = w737 + gap;
         using (var gp = new GraphicsPath())
         {
-            gp.AddString("737", fam, gi, headPx, new PointF(x, y1), sf);
+            gp.AddString("737", fam, style, headPx, new PointF(x, y1), sf);
             using (var wb = new SolidBrush(Color.FromArgb(244, 247, 251))) g.FillPath(wb, gp);
         }
         using (var gp = new GraphicsPath())
         {
-            gp.AddString("for all.", fam, gi, headPx, new PointF(x + stride, y1), sf);
+            gp.AddString("for all.", fam, style, headPx, new PointF(x + stride, y1), sf);
             var box = gp.GetBounds();
             // LinearGradientBrush throws on a zero-sized rectangle, so both sides are held to at
             // least 1.
