@@ -1,6 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Runtime.CompilerServices;
-
 namespace Shared;
 
 /// <summary>One detected chip above a private version list.</summary>

@@ -1,6 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-
 namespace Shared;
 
 /// <summary>Per-user data directory; `X73_DATA_DIR` overrides it (portable use and tests).</summary>

@@ -1,5 +1,4 @@
 using Shared;
-using static Launcher.Tests.TestEnv;
 
 namespace Launcher.Tests;
 
