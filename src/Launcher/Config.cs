@@ -5,13 +5,10 @@ namespace Launcher;
 // Reads config.json beside the exe. Only the field this launcher uses.
 public class Config
 {
-    /// <summary>
-    /// SiteUrl example: a base ending "/api/" loses the slash and then the four characters "/api".
-    /// Any other base is returned unchanged.
-    /// </summary>
     public string ApiBase { get; set; } = "";
 
-    // The site address is the API address with the /api stripped.
+    // The site address is the API address with the /api stripped. A base ending "/api/" loses
+    // the slash and then the four characters "/api"; any other base is returned unchanged.
     public string SiteUrl => ApiBase.TrimEnd('/').EndsWith("/api") ? ApiBase.TrimEnd('/')[..^4] : ApiBase;
 
     /// <summary>

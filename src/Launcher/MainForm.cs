@@ -1011,7 +1011,8 @@ public class MainForm : Form
             Fail(status, "The update could not be installed. You can keep using this version, or download the launcher again from the website.");
             return false;
         }
-        // The updater script is already running and will replace this copy once it has exited.
+        // The new build has already taken this exe's place and been started; it waits for this
+        // copy to exit.
         Application.Exit();
         // Returning true tells the startup handler not to load the catalog.
         return true;

@@ -17,10 +17,10 @@ public class PublicApi
 
     string Url(string p) => cfg.ApiBase.TrimEnd('/') + "/public" + p;
 
-    // The catalogue. Returns null products and an error string when it cannot be had,
-    // so the caller can repaint its no-network page and retry rather than crash.
     public bool Disabled { get; private set; }   // the API's catalogue kill-switch was on
 
+    // The catalogue. Returns null products and an error string when it cannot be had,
+    // so the caller can repaint its no-network page and retry rather than crash.
     public async Task<(List<Product>? products, string? error)> Catalog()
     {
         try
