@@ -173,18 +173,17 @@ public class MainForm : Form
     {
         Say("Loading...");
         loadError = null;
-        // The local named loaded hides the field, hence this.loaded. The field is set even on
-        // failure, so the sidebar stops showing "Loading...".
-        var (loaded, error) = await api.Catalog();
-        this.loaded = true;
-        if (loaded == null)
+        // loaded is set even on failure, so the sidebar stops showing "Loading...".
+        var (catalog, error) = await api.Catalog();
+        loaded = true;
+        if (catalog == null)
         {
             loadError = error ?? "unknown error";
             Render();
             Fail(status, api.Disabled ? "The launcher is switched off for now." : "Could not reach the server.");
             return;
         }
-        products = loaded;
+        products = catalog;
         // The --page argument is applied once, on the first successful load, and then cleared, so
         // a retry or reload keeps the user's own view.
         if (startPage == "settings") view = "settings";

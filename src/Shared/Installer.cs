@@ -38,13 +38,13 @@ public class Installer
         {
             if (File.Exists(OldCommunityFile))
             {
-                var leg = File.ReadAllText(OldCommunityFile).Trim();
-                if (leg.Length > 0)
+                var legacy = File.ReadAllText(OldCommunityFile).Trim();
+                if (legacy.Length > 0)
                 {
                     // ??= keeps any value already in settings.json. The legacy file is deleted
                     // afterwards, so this migration runs once; SaveSettings below persists it.
-                    if (leg.Contains("Limitless") || leg.Contains("2024")) s.Community2024 ??= leg;
-                    else s.Community2020 ??= leg;
+                    if (legacy.Contains("Limitless") || legacy.Contains("2024")) s.Community2024 ??= legacy;
+                    else s.Community2020 ??= legacy;
                 }
                 File.Delete(OldCommunityFile);
             }
